@@ -34,10 +34,15 @@ namespace PS3Merge
 
             Thread.CurrentThread.Name = System.Windows.Forms.Application.ProductName;
 
-            bool alreadyRunning;
+            bool createdNew;
             // Named after the product, so instances in one session share this mutex; the property
-            // keeps it referenced.
-            mutex = new Mutex(true, System.Windows.Forms.Application.ProductName, out alreadyRunning);
+            // keeps it referenced. A second instance closes once it is shown.
+            mutex = new Mutex(true, System.Windows.Forms.Application.ProductName, out createdNew);
+            if (!createdNew)
+            {
+                Dispatcher.BeginInvoke(new Action(Close));
+                return;
+            }
 
             Title = System.Windows.Forms.Application.ProductName;
             labelVersion.Content = String.Concat("v. ", System.Windows.Forms.Application.ProductVersion);
@@ -63,10 +68,10 @@ namespace PS3Merge
                 // run new updater
                 var updater = Cadre.NetUpdate.GetUpdater(info);
                 updater.Start();
-                // ExitThread stops any Windows Forms message loop on this thread; Close then shuts
-                // the WPF window.
+                // ExitThread stops any Windows Forms message loop on this thread; the WPF window is
+                // closed once it is shown, as a window closed in its constructor cannot be shown.
                 System.Windows.Forms.Application.ExitThread();
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
             }
         }
 
