@@ -9,7 +9,7 @@ namespace PS3Merge
     class MergeFileTaskProgress 
     {
         public String StateLine = string.Empty;
-        public double GenerealStep = 0;
+        public double GeneralStep = 0;
         public double GeneralTotal = 0;
         public double SingleStep = 0;
         public double SingleTotal = 0;
@@ -20,7 +20,7 @@ namespace PS3Merge
             this.StateLine = stateLine;
             this.SingleStep = singleStep;
             this.SingleTotal = singleTotal;
-            this.GenerealStep = generalStep;
+            this.GeneralStep = generalStep;
             this.GeneralTotal = generalTotal;
             this.Flag = flag;
         }

@@ -143,7 +143,7 @@ namespace PS3Merge
             // On both bars a step that would pass the current maximum is dropped, and it is
             // checked before a new total applies: value 0, maximum 1, step 5 and total 100 in one
             // report end at 0 of 100. A total of 0 or less keeps the old maximum.
-            mainPanel1.progressBar1.Value += ((progress.GenerealStep + mainPanel1.progressBar1.Value) > mainPanel1.progressBar1.Maximum) ? 0 : progress.GenerealStep;
+            mainPanel1.progressBar1.Value += ((progress.GeneralStep + mainPanel1.progressBar1.Value) > mainPanel1.progressBar1.Maximum) ? 0 : progress.GeneralStep;
             mainPanel1.progressBar1.Maximum = (progress.GeneralTotal > 0d) ? progress.GeneralTotal : mainPanel1.progressBar1.Maximum;
             mainPanel1.progressBar2.Value += ((progress.SingleStep + mainPanel1.progressBar2.Value) > mainPanel1.progressBar2.Maximum) ? 0 : progress.SingleStep;
             mainPanel1.progressBar2.Maximum = (progress.SingleTotal > 0d) ? progress.SingleTotal : mainPanel1.progressBar2.Maximum;

@@ -89,7 +89,7 @@ namespace PS3Merge.Tests
             Assert.Equal(MergeFileTaskProgressFlag.ResetGeneral, progress[0].Flag);
             Assert.Equal(2, progress[0].GeneralTotal);
             Assert.Equal(2, progress.Count(p => p.Flag == MergeFileTaskProgressFlag.ResetSingle));
-            Assert.Equal(2, progress.Sum(p => p.GenerealStep));
+            Assert.Equal(2, progress.Sum(p => p.GeneralStep));
             Assert.Equal(3700, progress.Sum(p => p.SingleStep));
         }
 
