@@ -62,7 +62,7 @@ namespace PS3Merge
             }
 
             // if exists new version
-            if ((Version)info.Version > new Version(System.Windows.Forms.Application.ProductVersion) &&
+            if (info.Version > new Version(System.Windows.Forms.Application.ProductVersion) &&
                 DialogUI.ShowQuestion("New update is available.\n\n Proceed?") == System.Windows.Forms.DialogResult.Yes)
             {
                 // run new updater
@@ -159,9 +159,7 @@ namespace PS3Merge
             ((IProgressTask)sender).Progress -= new ProgressUpdateHandler(task_Progress);
 
             // Error turns the full bar red; a successful or cancelled run shows it Paused.
-            var done = e.Error != null ? TaskbarItemProgressState.Error : TaskbarItemProgressState.Paused;
-
-            TaskbarItemInfo.ProgressState = done;
+            TaskbarItemInfo.ProgressState = e.Error != null ? TaskbarItemProgressState.Error : TaskbarItemProgressState.Paused;
 
             mainPanel1.progressBar1.Value = mainPanel1.progressBar1.Maximum;
             mainPanel1.progressBar2.Value = mainPanel1.progressBar2.Maximum;
